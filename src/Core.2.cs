@@ -36,6 +36,25 @@ namespace TrueDesktopMod
     // and keyboard and mouse drive the mock hand controllers.
     public partial class Core : MelonMod
     {
+        // Head-local hand poses, index 0 left and 1 right.
+        private static readonly Vector3[] RestPos = { new Vector3(-0.22f, -0.55f, 0.1f), new Vector3(0.22f, -0.55f, 0.1f) };
+        private static readonly Vector3[] CarryPos = { new Vector3(-0.2f, -0.25f, 0.3f), new Vector3(0.2f, -0.25f, 0.3f) };
+        private static readonly Quaternion[] RestRot = { Quaternion.Euler(60f, 0f, 0f), Quaternion.Euler(60f, 0f, 0f) };
+        private static readonly Quaternion[] ReachRot = { Quaternion.identity, Quaternion.identity };
+        // Aim-down-sights: the gun hand just below the eye, pointing straight ahead.
+        private static readonly Vector3 AdsLocal = new Vector3(0f, -0.08f, 0.32f);
+        private static readonly Quaternion AdsRot = Quaternion.identity;
+        private bool armsAtSide = true;
+        private float curMoveSpeed = 0f;
+        private float extend = ScrollStep;
+        private readonly bool[] grip = new bool[2], gripPrev = new bool[2];
+        private int meleeHandCache = -1;
+        private readonly List<Rigidbody> noclipBodies = new List<Rigidbody>();
+        private readonly List<Collider> noclipColliders = new List<Collider>();
+        private readonly List<bool> noclipGravity = new List<bool>();
+        private readonly int[] sourceSlotForHand = { -1, -1 };
+        private readonly Stack<GameObject> spawnHistory = new Stack<GameObject>();
+
         // ===================== KEYS =====================
         private void HandleKeys()
         {

@@ -27,6 +27,23 @@ namespace TrueDesktopMod
 {
     public partial class Core : MelonMod
     {
+        // Theme and layout choices, indexed by the saved settings.
+        static readonly Color[] AccentPresets = { new Color(1f, 0.16f, 0.16f), new Color(1f, 0.55f, 0.1f), new Color(0.2f, 0.9f, 0.35f), new Color(0.15f, 0.75f, 1f), new Color(0.62f, 0.35f, 1f) };
+        static readonly string[] TextPresetNames = { "AUTO", "WHITE", "AMBER", "MINT" };
+        static readonly string[] FontChoices = { "Default", "Arial", "Consolas", "Verdana" };
+        static readonly string[] BtnStyleNames = { "SOLID", "OUTLINE", "ACCENT BAR" };
+        // Tuning values, bound to the config in InitConfig.
+        float lookSpeed = 6f, fov = 90f, walkSpeed = StickSpeed, sprintSpeed = 25f;
+        float NoclipSpeed = 6f, NoclipFastSpeed = 18f, FlashlightIntensity = 3.5f, FlashlightRange = 45f;
+        float ZoomFov = 50f, CallbackRange = 8f, SwingBoostSpeed = 20f, ThrowPower = StickSpeed;
+        bool vehicleAssist = true, climbAssist = true, pokeAssist = true, throwAssist = true;
+        int hudMode = 1;
+        float themeR = 1f, themeG = 0.16f, themeB = 0.16f, themeFontScale = 1f, themeOpacity = 0.96f;
+        string themeFont = "Default";
+        bool themeBold = true, themeScanlines = true, themeAnimated = true, themeBrackets = true;
+        readonly List<Action> cfgLoad = new List<Action>(), cfgSave = new List<Action>();
+        readonly HashSet<int> aiDisabledByUs = new HashSet<int>();
+
         // ---------- quick commands ----------
         List<Component> FindBrains()
         {

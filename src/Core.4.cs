@@ -26,6 +26,18 @@ namespace TrueDesktopMod;
 
 public partial class Core : MelonMod
 {
+    private readonly int[] dropFrames = new int[2];
+    private readonly List<Rigidbody> freezePending = new List<Rigidbody>();
+    private readonly Dictionary<int, Rigidbody> frozen = new Dictionary<int, Rigidbody>();
+    private readonly Dictionary<int, bool> frozenGravity = new Dictionary<int, bool>();
+    private readonly GameObject[] heldCache = new GameObject[2];
+    private readonly bool[] heldStatic = new bool[2];
+    private int lungeHand = -1, throwHand = -1;
+    private readonly RaycastHit[] rayBuf = new RaycastHit[64];
+    private float swingStart = -10f, vaultStart = -10f;
+    private Vector3 wheelAxisLocal = Vector3.forward;
+    private float wheelRadius = 0.18f;
+
     private void ScanVehicle()
     {
         // The scan runs at most once every 0.6 s of game time; between scans, seated and wheelComp

@@ -30,8 +30,49 @@ using Object = UnityEngine.Object;
 
 namespace TrueDesktopMod
 {
+    // One spawnable, level or avatar in the menu lists.
+    public class CatalogEntry
+    {
+        public string Title, Barcode, Source, Category;
+        public bool IsLevel;
+    }
+
     public partial class Core : MelonMod
     {
+        static readonly Color[] TextPresets = { Color.white, Color.white, new Color(1f, 0.78f, 0.35f), new Color(0.6f, 1f, 0.8f) };
+        readonly Dictionary<string, Font> fontCache = new Dictionary<string, Font>();
+        readonly List<CatalogEntry> levelCatalog = new List<CatalogEntry>(), spawnCatalog = new List<CatalogEntry>();
+        float menuStyleScale = -1f;
+        // The HUD panels' translucent dark fill.
+        static readonly Color HudBack = new Color(0f, 0f, 0f, 0.55f);
+        string themeSig;
+
+        /// <summary>
+        /// Runs once per IMGUI event: the pause menu while it is open, otherwise the HUD in the
+        /// chosen layout (1 compact: the magazine box; 2 full: the box plus a status line).
+        /// </summary>
+        public override void OnGUI()
+        {
+            if (menuOpen) { DrawScreenMenu(); return; }
+            if (!HudReady() || hudMode == 0) return;
+            if (labelStyle == null) BuildStyles();
+            float sw = Screen.width, sh = Screen.height;
+            Color amber = new Color(1f, 0.82f, 0f, 1f);
+            if (hudMode == 2)
+            {
+                string status = (gunFireMode ? "WEAPON MODE" : "FREE HANDS") + (noclip ? "  //  NOCLIP" : "") + (flashlightOn ? "  //  LIGHT" : "") + (thirdPerson ? "  //  3RD PERSON" : "");
+                Rect top = new Rect(20f, 20f, 420f, 34f);
+                Box(top);
+                Text(new Rect(top.x + 10f, top.y, top.width - 20f, top.height), status, labelStyle, amber, TextAnchor.MiddleLeft);
+            }
+            // The magazine box shows only while a gun is held.
+            if (string.IsNullOrEmpty(magText)) return;
+            Rect r = new Rect(sw - 200f, sh - 100f, 180f, 80f);
+            Box(r);
+            Text(new Rect(r.x + 12f, r.y + 6f, r.width - 24f, 22f), "AMMO", smallStyle, amber, TextAnchor.UpperLeft);
+            Text(new Rect(r.x + 12f, r.y + 26f, r.width - 24f, 48f), magText, bigStyle, Color.white, TextAnchor.MiddleRight);
+        }
+
         /// <summary>
         /// Draws a panel: a HudBack-tinted fill plus a one-pixel outline at 0.25 alpha, all inside
         /// r. It tints one shared white texture through GUI.color and restores the caller's color

@@ -25,6 +25,9 @@ namespace TrueDesktopMod
 {
     public partial class Core : MelonMod
     {
+        private readonly HashSet<string> loggedBoneTypes = new HashSet<string>();
+        private string menuMessage = "";
+
         /// <summary>
         /// Checks run in order, so the first matching group wins: "gun crate" hits "gun" and lands
         /// in Guns before Props is tested. Matching is by substring on lowercased text, so short

@@ -24,6 +24,13 @@ namespace TrueDesktopMod
 {
     public partial class Core : MelonMod
     {
+        private static readonly string[] HudModeNames = { "OFF", "COMPACT", "FULL" };
+        private static readonly string[] MenuTitles = { "PAUSED", "SETTINGS", "INVENTORY", "DEV TOOLS", "SPAWN MENU", "LEVEL SELECT", "AVATARS", "BONELIB MENU", "QUICK COMMANDS", "THEME / STYLE" };
+        private readonly List<CatalogEntry> avatarCatalog = new List<CatalogEntry>();
+        private bool gunFireMode = true;
+        private int menuPage = 0;
+        private string spawnCategory = "All", spawnSearch = "", spawnSubcategory = "";
+
         private void DrawScreenMenu()
         {
             float sw = Screen.width, sh = Screen.height;
@@ -56,7 +63,7 @@ namespace TrueDesktopMod
                 Fill(rect, ThPanel);
                 // One 1 px scanline is drawn every 4*s px down the panel, so the count grows with
                 // panel height.
-                if (themeScanlines) for (float y = rect.y; y < rect.yMax; y += 4f * s) Fill(new Rect(rect.x, y, rect.width, 1f), Mul(ThAccent, 1f, 0.035f));
+                if (themeScanlines) for (float ly = rect.y; ly < rect.yMax; ly += 4f * s) Fill(new Rect(rect.x, ly, rect.width, 1f), Mul(ThAccent, 1f, 0.035f));
                 Rect headerRect = new Rect(rect.x, rect.y, rect.width, 56f * s);
                 Fill(headerRect, Mul(ThAccent, 0.50f, 0.28f));
                 Fill(new Rect(rect.x, headerRect.yMax, rect.width, 2f), ThDim);

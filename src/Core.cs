@@ -158,6 +158,12 @@ public partial class Core : MelonMod
     private int themeTextMode, themeBtnStyle, settingsTab, themeTab;
     private Color ThAccent, ThMid, ThDim, ThText, ThSub, ThPanel;
     private MelonPreferences_Category cfg;
+    private float curFov = 90f;
+    private readonly HashSet<string> dumped = new HashSet<string>();
+    // The HUD's magazine text, set by RefreshHeld.
+    private string magText = "";
+    private readonly float[] nextRegrip = new float[2];
+    private readonly int[] regripFrames = new int[2];
 
     private void RefreshHeld()
     {
