@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using Tomlet;
+using Tomlet.Exceptions;
 using Tomlet.Models;
 
 namespace MelonLoader
@@ -45,8 +46,13 @@ namespace MelonLoader
         /// <summary>A category whose entries start from the values stored in the file, if any.</summary>
         public static MelonPreferences_Category CreateCategory(string identifier) => new MelonPreferences_Category(identifier, Load());
 
-        internal static TomlDocument Load() =>
-            File.Exists(FilePath) ? new TomlParser().Parse(File.ReadAllText(FilePath)) : TomlDocument.CreateEmpty();
+        /// <summary>The stored preferences; a file that does not parse is reported and read as empty.</summary>
+        internal static TomlDocument Load()
+        {
+            if (!File.Exists(FilePath)) return TomlDocument.CreateEmpty();
+            try { return new TomlParser().Parse(File.ReadAllText(FilePath)); }
+            catch (TomlException e) { MelonLogger.Error("Failed to load " + FilePath + ": " + e.Message); return TomlDocument.CreateEmpty(); }
+        }
     }
 
     public class MelonPreferences_Category
@@ -86,7 +92,7 @@ namespace MelonLoader
             foreach (var (id, value) in entries)
             {
                 object v = value();
-                table.PutValue(id, v is float f ? new TomlDouble(f) : TomletMain.ValueFrom(v.GetType(), v));
+                table.PutValue(id, v is float f ? new TomlDouble(double.Parse(f.ToString(CultureInfo.InvariantCulture), CultureInfo.InvariantCulture)) : TomletMain.ValueFrom(v.GetType(), v));
             }
             doc.PutValue(identifier, table);
             Directory.CreateDirectory(Path.GetDirectoryName(MelonPreferences.FilePath));
