@@ -33,7 +33,8 @@ namespace TrueDesktopMod.Example
         static bool menuRegistered;
 
         /// <summary>The example folder: the game folder the mod's files live under, unless TRUEDESKTOP_BASE names one.</summary>
-        public static string ExampleDir([CallerFilePath] string path = "") => Path.GetDirectoryName(path);
+        public static readonly string ExampleDir = Here();
+        static string Here([CallerFilePath] string path = "") => Path.GetDirectoryName(path);
 
         public Host(TextWriter output, bool warehouse = true)
         {
@@ -122,7 +123,7 @@ namespace TrueDesktopMod.Example
                 case "frames": Frames(int.Parse(arg)); break;
                 case "hold": Input.SetKey(Key(), true); break;
                 case "release": Input.SetKey(Key(), false); break;
-                case "press": Input.SetKey(Key(), true); Frame(); Input.SetKey(Key(), false); break;
+                case "press": Input.SetKey(Key(), true); Frame(); Input.SetKey(Key(), false); Frame(); break;
                 case "mouse": Input.SetMouse(F(0), F(1)); break;
                 case "scroll":
                     Input.SetScroll(F(0));
@@ -177,7 +178,7 @@ namespace TrueDesktopMod.Example
                     if (Level.Start.TryGetValue(rb.GetInstanceID(), out var was) && was.Equals(now)) continue;
                     output.WriteLine($"body {go.name}: velocity {rb.velocity}, gravity {rb.useGravity}, kinematic {rb.isKinematic}, colliders {(now.Item4 ? "on" : "off")}, at {rb.position}");
                 }
-            output.WriteLine("spawned: " + string.Join(", ", GameObject.All.Where(g => !Level.StartObjects.ContainsKey(g.GetInstanceID())).Select(g => g.name + " at " + g.transform.position)));
+            output.WriteLine("spawned: " + string.Join(", ", GameObject.All.Where(g => g.transform.parent == null && !Level.StartObjects.ContainsKey(g.GetInstanceID())).Select(g => g.name + " at " + g.transform.position)));
             var live = GameObject.All.Select(g => g.GetInstanceID()).ToHashSet();
             output.WriteLine("removed: " + string.Join(", ", Level.StartObjects.Where(o => !live.Contains(o.Key)).Select(o => o.Value)));
             var light = cam.GetComponentInChildren<Light>(true);
@@ -186,7 +187,7 @@ namespace TrueDesktopMod.Example
 
         public static void Main(string[] args)
         {
-            if (Environment.GetEnvironmentVariable("TRUEDESKTOP_BASE") == null) Environment.SetEnvironmentVariable("TRUEDESKTOP_BASE", ExampleDir());
+            if (Environment.GetEnvironmentVariable("TRUEDESKTOP_BASE") == null) Environment.SetEnvironmentVariable("TRUEDESKTOP_BASE", ExampleDir);
             var host = new Host(Console.Out, !args.Contains("--no-warehouse"));
             host.Start();
             string script = args.FirstOrDefault(a => !a.StartsWith("--"));

@@ -116,6 +116,7 @@ namespace Il2CppSLZ.Marrow
         public void InstantLoadAsync()
         {
             var mag = new GameObject(name + " magazine").AddComponent<Magazine>();
+            mag.transform.SetParent(transform, false);
             mag.magazineState = magazineState = new MagazineState { AmmoCount = capacity };
             ammoSocket._magazinePlug = new AmmoPlug { magazine = mag };
         }

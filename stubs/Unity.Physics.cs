@@ -74,10 +74,12 @@ namespace UnityEngine
                 if (t1 > tMin) { tMin = t1; axisHit = i; sign = s; }
                 tMax = Math.Min(tMax, t2);
             }
-            dist = Math.Max(0f, tMin); normal = default;
+            dist = Math.Max(0f, tMin); normal = -dir;
             if (tMax < tMin || tMax < 0) return false;
+            // A ray starting inside misses; a sweep starting inside hits at distance 0.
+            if (tMin < 0) return radius > 0f;
             Vector3 n = Vector3.zero;
-            if (axisHit >= 0 && tMin >= 0) n[axisHit] = sign; else n = -d;
+            n[axisHit] = sign;
             normal = transform.TransformDirection(n).normalized;
             return true;
         }
@@ -96,7 +98,8 @@ namespace UnityEngine
             float disc = b * b - cc;
             if (disc < 0) return false;
             dist = Math.Max(0f, -b - MathF.Sqrt(disc));
-            normal = cc <= 0 ? -dir : (origin + dir * dist - c).normalized;
+            if (cc <= 0) { normal = -dir; return castRadius > 0f; }
+            normal = (origin + dir * dist - c).normalized;
             return true;
         }
     }
