@@ -26,7 +26,7 @@ namespace TrueDesktopMod.Example
         public Rigidbody Pelvis { get; private set; }
         public Seat Seat { get; private set; }
         public readonly Hand[] Hands = new Hand[2];
-        readonly bool[] triggerPrev = new bool[2];
+        readonly bool[] triggerPrev = new bool[2], gripPrev = new bool[2];
         public readonly Dictionary<int, (Vector3 vel, bool gravity, bool kinematic, bool colliders)> Start = new();
         public readonly Dictionary<int, string> StartObjects = new();
 
@@ -36,7 +36,8 @@ namespace TrueDesktopMod.Example
             if (parent != null) go.transform.SetParent(parent, false);
             go.transform.localPosition = pos;
             go.AddComponent<BoxCollider>().size = size;
-            if (mass > 0f) go.AddComponent<Rigidbody>().mass = mass;
+            // Loose bodies are grabbable, as the game marks them.
+            if (mass > 0f) { go.AddComponent<Rigidbody>().mass = mass; go.AddComponent<InteractableHost>(); }
             return go;
         }
 
@@ -94,7 +95,7 @@ namespace TrueDesktopMod.Example
             wheel.transform.SetParent(kart.transform, false);
             wheel.transform.localPosition = new Vector3(0f, 0.9f, 0.45f);
             wheel.AddComponent<SteeringWheel>();
-            wheel.AddComponent<Renderer>().size = new Vector3(0.36f, 0.36f, 0.04f);
+            wheel.AddComponent<Renderer>().size = wheel.AddComponent<BoxCollider>().size = new Vector3(0.36f, 0.36f, 0.04f);
 
             var ammo = new GameObject("Ammo Inventory").AddComponent<AmmoInventory>();
             ammo._groupCounts["light"] = 60; ammo._groupCounts["medium"] = 30; ammo._groupCounts["heavy"] = 10;
@@ -135,7 +136,8 @@ namespace TrueDesktopMod.Example
                 var container = slot.AddComponent<SlotContainer>();
                 container.inventorySlotReceiver = slot.AddComponent<InventorySlotReceiver>();
                 var item = MakeItem(items[i], i == 0 ? "Guns" : "Props");
-                item.transform.SetParent(slot.transform, false);
+                item.transform.position = slot.transform.position;
+                item.GetComponent<Rigidbody>().isKinematic = true;
                 container.inventorySlotReceiver.storedItem = item;
                 rm.inventory.bodySlots[i] = container;
             }
@@ -157,18 +159,27 @@ namespace TrueDesktopMod.Example
         public (Vector3, bool, bool, bool) Body(Rigidbody rb) =>
             (rb.velocity, rb.useGravity, rb.isKinematic, rb.GetComponents<Collider>().All(c => c.enabled));
 
-        static GameObject Nearest(Vector3 p, Transform skip)
+        static GameObject Nearest(Vector3 p, Transform skip, HashSet<Transform> taken)
         {
             GameObject best = null; float bestD = GrabRadius;
             foreach (var go in GameObject.All.ToArray())
                 foreach (var c in go.GetComponents<Collider>())
                 {
-                    if (!c.enabled || c.isTrigger || go.transform.root == skip) continue;
+                    if (!c.enabled || c.isTrigger || go.transform.root == skip || taken.Contains(go.transform.root)) continue;
                     Bounds b = c.bounds;
                     float d = (Vector3.Max(b.min, Vector3.Min(p, b.max)) - p).magnitude;
                     if (d < bestD) { bestD = d; best = go; }
                 }
             return best;
+        }
+
+        /// <summary>The nearest solid surface along a ray, past the player rig.</summary>
+        bool Hit(Vector3 from, Vector3 dir, float range, out float distance)
+        {
+            var hits = new RaycastHit[64];
+            int n = Physics.RaycastNonAlloc(from, dir, hits, range, Physics.AllLayers, QueryTriggerInteraction.Ignore);
+            distance = hits.Take(n).Where(h => h.collider.transform.root != Rig.transform).Select(h => h.distance).DefaultIfEmpty(float.MaxValue).Min();
+            return distance < float.MaxValue;
         }
 
         /// <summary>One frame of the game, reading the controllers the mod drives.</summary>
@@ -180,21 +191,57 @@ namespace TrueDesktopMod.Example
             // The game follows only a tracked headset and connected, tracked controllers.
             if (hmd.IsTracking) Camera.transform.localRotation = hmd._rotation;
             Camera.transform.localPosition = new Vector3(0f, EyeHeight, 0f);
+            // The holsters keep their items at the slots; only the slot receivers hand them out.
+            var heldRoots = new HashSet<Transform>();
+            foreach (var slot in Rig.GetComponent<RigManager>().inventory.bodySlots)
+            {
+                GameObject stored = slot.inventorySlotReceiver.storedItem;
+                if (stored == null) continue;
+                stored.transform.position = slot.transform.position;
+                heldRoots.Add(stored.transform);
+            }
             if (!(maps[0].IsConnected && maps[0].IsTracking && maps[1].IsConnected && maps[1].IsTracking)) return;
 
             Quaternion headYaw = Quaternion.AngleAxis(hmd._rotation.eulerAngles.y, Vector3.up);
             Vector2 stick = maps[0].Joystick2DAxis;
-            Rig.transform.position += (headYaw * new Vector3(stick.x, 0f, stick.y) * WalkSpeed + Pelvis.velocity) * dt;
+            Vector3 walk = headYaw * new Vector3(stick.x, 0f, stick.y) * WalkSpeed * dt;
+            // In the seat the stick does not walk; A stands up and steps out beside the kart.
+            if (Seat.rigManager != null)
+            {
+                Vector3 seat = Seat.transform.position;
+                walk = maps[1].AButtonDown ? Vector3.left : Vector3.zero;
+                Rig.transform.position = new Vector3(seat.x, Rig.transform.position.y, seat.z);
+            }
+            // Walls stop the walk at knee height; the rig's bodies carry it as the mod pushes them.
+            if (Hit(Rig.transform.position + Vector3.up * 0.4f, walk, walk.magnitude + 0.25f, out _)) walk = Vector3.zero;
+            Rig.transform.position += walk + Pelvis.velocity * dt;
+            // With gravity on, the rig falls onto what is below it and stands there; a hand on a
+            // fixed surface holds it up.
+            bool hanging = Hands.Any(h => h.m_CurrentAttachedGO != null && h.m_CurrentAttachedGO.GetComponentInParent<Rigidbody>() == null);
+            if (Pelvis.useGravity)
+            {
+                Vector3 p = Rig.transform.position;
+                float ground = Hit(p + Vector3.up * 0.4f, Vector3.down, 50f, out float d) ? p.y + 0.4f - d : float.MinValue;
+                foreach (var rb in Rig.GetComponentsInChildren<Rigidbody>())
+                    rb.velocity = p.y <= ground && Pelvis.velocity.y <= 0f ? Vector3.zero : rb.velocity + (hanging ? Vector3.zero : Vector3.down * 9.81f * dt);
+                if (p.y < ground) Rig.transform.position = new Vector3(p.x, ground, p.z);
+            }
 
-            var heldRoots = new HashSet<Transform>();
             for (int i = 0; i < 2; i++)
             {
                 Hand hand = Hands[i]; ControllerActionMap pad = maps[i];
                 hand.transform.position = Camera.transform.position + Rig.transform.rotation * pad._position;
                 hand.transform.rotation = Rig.transform.rotation * pad._rotation;
+                // The hand closes on what it touches when the grip rises past half, and lets go when it falls below.
                 GameObject held = hand.m_CurrentAttachedGO;
-                if (held != null && !pad.GripButton) { hand.m_CurrentAttachedGO = held = null; }
-                else if (held == null && pad.GripButtonDown) hand.m_CurrentAttachedGO = held = Nearest(hand.transform.position, Rig.transform);
+                bool gripping = pad.Grip > 0.5f, closing = gripping && !gripPrev[i], opening = !gripping && gripPrev[i];
+                gripPrev[i] = gripping;
+                if (held != null && opening) { hand.m_CurrentAttachedGO = held = null; }
+                else if (held == null && closing && (held = Nearest(hand.transform.position, Rig.transform, heldRoots)) != null)
+                {
+                    hand.m_CurrentAttachedGO = held;
+                    if (held.GetComponentInParent<Rigidbody>() is Rigidbody grabbed) grabbed.velocity = Vector3.zero;
+                }
                 if (held == null) { triggerPrev[i] = false; continue; }
                 Rigidbody rb = held.GetComponentInParent<Rigidbody>();
                 if (rb != null && !rb.isKinematic) { held.transform.root.position = hand.transform.position; heldRoots.Add(held.transform.root); }

@@ -584,6 +584,7 @@ namespace TrueDesktopMod
                 {
                     sourceSlotForHand[1] = i;
                     grip[1] = true;   // the right hand grips the new item
+                    nextHeldCheck = 0f;   // and a gun or melee lock picks it up next frame
                 }
                 else LoggerInstance.Warning("OnHandGrab not found, see [dump] SlotReceiver");
             }

@@ -57,6 +57,7 @@ namespace Il2CppSLZ.Marrow
         public InventorySlotReceiver inventorySlotReceiver;
     }
 
+    /// <summary>A body slot: it holds its item still (kinematic) until a hand takes it.</summary>
     public class InventorySlotReceiver : MonoBehaviour
     {
         public GameObject storedItem;
@@ -66,7 +67,7 @@ namespace Il2CppSLZ.Marrow
         {
             if (storedItem == null || hand.m_CurrentAttachedGO != null) return;
             hand.m_CurrentAttachedGO = storedItem;
-            storedItem.transform.SetParent(null, false);
+            storedItem.GetComponent<Rigidbody>().isKinematic = false;
             storedItem.transform.position = hand.transform.position;
             storedItem = null;
         }
@@ -77,8 +78,8 @@ namespace Il2CppSLZ.Marrow
             GameObject item = hand.m_CurrentAttachedGO;
             if (item == null || storedItem != null) throw new InvalidOperationException("slot cannot take the item");
             hand.m_CurrentAttachedGO = null;
-            item.transform.SetParent(transform, false);
-            item.transform.localPosition = Vector3.zero;
+            item.transform.position = transform.position;
+            item.GetComponent<Rigidbody>().isKinematic = true;
             storedItem = item;
         }
     }
