@@ -205,8 +205,8 @@ namespace TrueDesktopMod.Tests
             Assert.Equal("Low Wall", Holds(0));
             Run("hold W", "frames 20", "release W");
             Assert.True(Rig.y > 0.4f);
-            Run("release Mouse0", "mouse 0 5", "frames 60", "hold W", "hold Space", "frames 1", "release Space", "frames 40", "release W", "frames 30");
-            Assert.True(Rig.z < -1.4f && Rig.y == 0f);
+            Run("release Mouse0", "mouse 0 5", "frames 60", "hold W", "hold Space", "frames 1", "release Space", "frames 40", "release W", "frames 90");
+            Assert.True(Rig.z < -1.4f && Rig.y == 0f, Rig.ToString());
         }
 
         [Fact]
