@@ -27,6 +27,7 @@ namespace TrueDesktopMod.Example
         public Seat Seat { get; private set; }
         public readonly Hand[] Hands = new Hand[2];
         readonly bool[] triggerPrev = new bool[2], gripPrev = new bool[2];
+        readonly RaycastHit[] hits = new RaycastHit[64];
         public readonly Dictionary<int, (Vector3 vel, bool gravity, bool kinematic, bool colliders)> Start = new();
         public readonly Dictionary<int, string> StartObjects = new();
 
@@ -136,8 +137,7 @@ namespace TrueDesktopMod.Example
                 var container = slot.AddComponent<SlotContainer>();
                 container.inventorySlotReceiver = slot.AddComponent<InventorySlotReceiver>();
                 var item = MakeItem(items[i], i == 0 ? "Guns" : "Props");
-                item.transform.position = slot.transform.position;
-                item.GetComponent<Rigidbody>().isKinematic = true;
+                item.GetComponent<Rigidbody>().isKinematic = true;   // Tick keeps it at the slot
                 container.inventorySlotReceiver.storedItem = item;
                 rm.inventory.bodySlots[i] = container;
             }
@@ -176,7 +176,6 @@ namespace TrueDesktopMod.Example
         /// <summary>The nearest solid surface along a ray, past the player rig.</summary>
         bool Hit(Vector3 from, Vector3 dir, float range, out float distance)
         {
-            var hits = new RaycastHit[64];
             int n = Physics.RaycastNonAlloc(from, dir, hits, range, Physics.AllLayers, QueryTriggerInteraction.Ignore);
             distance = hits.Take(n).Where(h => h.collider.transform.root != Rig.transform).Select(h => h.distance).DefaultIfEmpty(float.MaxValue).Min();
             return distance < float.MaxValue;
@@ -217,13 +216,14 @@ namespace TrueDesktopMod.Example
             Rig.transform.position += walk + Pelvis.velocity * dt;
             // With gravity on, the rig falls onto what is below it and stands there; a hand on a
             // fixed surface holds it up.
-            bool hanging = Hands.Any(h => h.m_CurrentAttachedGO != null && h.m_CurrentAttachedGO.GetComponentInParent<Rigidbody>() == null);
             if (Pelvis.useGravity)
             {
                 Vector3 p = Rig.transform.position;
                 float ground = Hit(p + Vector3.up * 0.4f, Vector3.down, 50f, out float d) ? p.y + 0.4f - d : float.MinValue;
+                bool standing = p.y <= ground && Pelvis.velocity.y <= 0f;
+                bool hanging = Hands.Any(h => h.m_CurrentAttachedGO != null && h.m_CurrentAttachedGO.GetComponentInParent<Rigidbody>() == null);
                 foreach (var rb in Rig.GetComponentsInChildren<Rigidbody>())
-                    rb.velocity = p.y <= ground && Pelvis.velocity.y <= 0f ? Vector3.zero : rb.velocity + (hanging ? Vector3.zero : Vector3.down * 9.81f * dt);
+                    rb.velocity = standing ? Vector3.zero : rb.velocity + (hanging ? Vector3.zero : Vector3.down * 9.81f * dt);
                 if (p.y < ground) Rig.transform.position = new Vector3(p.x, ground, p.z);
             }
 
