@@ -110,6 +110,15 @@ namespace TrueDesktopMod.Example
             return true;
         }
 
+        /// <summary>Clicks the Nth control of a kind (N from 1, in the order gui lists them) drawn in the last frame, at the fraction T of its width.</summary>
+        public bool Pick(string kind, int n, float t)
+        {
+            var hit = GUI.Drawn.Where(c => c.Kind.Equals(kind, StringComparison.OrdinalIgnoreCase)).ElementAtOrDefault(n - 1);
+            if (hit == null) { output.WriteLine("pick: no " + kind + " " + n); return false; }
+            ClickAt(new Vector2(hit.Rect.x + hit.Rect.width * t, hit.Rect.center.y));
+            return true;
+        }
+
         public void Run(string line)
         {
             int hash = line.IndexOf('#');
@@ -130,6 +139,7 @@ namespace TrueDesktopMod.Example
                     guiInput.Add(new Event { type = EventType.ScrollWheel, mousePosition = new Vector2(Screen.width / 2f, Screen.height / 2f), delta = new Vector2(0f, -F(0)) });
                     break;
                 case "click": Click(arg); break;
+                case "pick": { string[] p = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries); Pick(p[0], int.Parse(p[1]), F(2)); break; }
                 case "type":
                     foreach (char ch in arg) guiInput.Add(new Event { type = EventType.KeyDown, character = ch });
                     Frame();
