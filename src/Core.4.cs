@@ -85,7 +85,7 @@ public partial class Core : MelonMod
                 bool hit = occ == 1
                     ? (horiz < 1.2f && drop > 0.1f && drop < 1.6f)              // head is in/over THIS seat
                     // no occupancy info: standing right at the seat, roughly level with it
-                    : (occ == -1 && horiz < TpSide && drop > 0.35f && drop < 1f);
+                    : (occ == -1 && horiz < 0.45f && drop > 0.35f && drop < 1f);
                 if (!hit) continue;
                 // The score favours the seat that is horizontally closest with the head about 0.7
                 // m above its base. Example: horiz 0.4 and drop 0.8 give 0.4 + 0.1 = 0.5.
@@ -238,7 +238,7 @@ public partial class Core : MelonMod
         if (Mathf.Abs(wall.normal.y) > 0.6f) return false; // a slope/ramp, not a wall to climb
 
         // …whose head-height ray is clear…
-        if (Probe(eye + Vector3.up * CallbackRadius, fwd, 1.2f, true, false, out _)) return false;
+        if (Probe(eye + Vector3.up * 0.3f, fwd, 1.2f, true, false, out _)) return false;
 
         // …then find the TOP of the wall: a ray dropped down just past its face picks up the ledge.
         Vector3 topProbe = wall.point + fwd * 0.35f;
@@ -602,8 +602,8 @@ public partial class Core : MelonMod
         {
             float k = t / 0.2f;
             dir = Mathf.Lerp(0f, -80f, k);
-            twist = Mathf.Lerp(0f, FlashlightInnerAngle, k);
-            push = SwingTime * k;
+            twist = Mathf.Lerp(0f, 35f, k);
+            push = 0.18f * k;
             lift = -0.08f * k;
         }
         else
@@ -612,8 +612,8 @@ public partial class Core : MelonMod
             // Smoothstep easing: u = 0.25 gives k ≈ 0.156, and u = 0.5 gives 0.5.
             float k = u * u * (3f - 2f * u);
             dir = Mathf.Lerp(-80f, 95f, k);
-            twist = Mathf.Lerp(FlashlightInnerAngle, -45f, k);
-            push = Mathf.Lerp(SwingTime, -0.15f, k);
+            twist = Mathf.Lerp(35f, -45f, k);
+            push = Mathf.Lerp(0.18f, -0.15f, k);
             // Lift rises and falls on a sine arc that peaks at 0.55 at mid-strike.
             lift = Mathf.Sin(u * Mathf.PI) * 0.55f;
         }

@@ -249,7 +249,7 @@ namespace TrueDesktopMod
                     break;
                 case 2: // Accent bar
                     top = Mul(a, 0.22f, 1f); bottom = top;
-                    hoverTop = Mul(a, TpSide, 1f); hoverBottom = hoverTop;
+                    hoverTop = Mul(a, 0.45f, 1f); hoverBottom = hoverTop;
                     break;
                 default: // Solid
                     top = Mul(a, 0.16f, 0.92f); bottom = Mul(a, 0.62f, 1f);
@@ -332,7 +332,7 @@ namespace TrueDesktopMod
             // Built from an empty GUIStyle, so no skin defaults carry over. A one-pixel border
             // makes IMGUI stretch only the inside of the 8x8 texture and keeps the ring one pixel
             // wide.
-            menuButton = new GUIStyle { fontSize = Mathf.RoundToInt(StickSpeed * f), fontStyle = fs, wordWrap = true, alignment = TextAnchor.MiddleCenter };
+            menuButton = new GUIStyle { fontSize = Mathf.RoundToInt(16f * f), fontStyle = fs, wordWrap = true, alignment = TextAnchor.MiddleCenter };
             menuButton.border = new RectOffset(1, 1, 1, 1);
             menuButton.padding = new RectOffset(padding, padding, padV, padV);
             SetStates(menuButton, texBtn, texBtnHover, texBtnActive, texBtnOn, ThText);
@@ -342,7 +342,7 @@ namespace TrueDesktopMod
             menuToggle = new GUIStyle(menuButton) { fontSize = Mathf.RoundToInt(14f * f), alignment = TextAnchor.MiddleLeft };
             menuToggle.padding = new RectOffset(Mathf.RoundToInt(14f * scale), Mathf.RoundToInt(10f * scale), padV, padV);
 
-            menuField = new GUIStyle(GUI.skin.textField) { fontSize = Mathf.RoundToInt(StickSpeed * f), alignment = TextAnchor.MiddleLeft };
+            menuField = new GUIStyle(GUI.skin.textField) { fontSize = Mathf.RoundToInt(16f * f), alignment = TextAnchor.MiddleLeft };
             menuField.border = new RectOffset(1, 1, 1, 1);
             menuField.padding = new RectOffset(Mathf.RoundToInt(10f * scale), Mathf.RoundToInt(10f * scale), Mathf.RoundToInt(6f * scale), Mathf.RoundToInt(6f * scale));
             menuField.normal.background = texField;

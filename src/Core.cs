@@ -369,7 +369,7 @@ public partial class Core : MelonMod
     /// </summary>
     private static bool ReturnTruePrefix(ref bool __result) { __result = true; return false; }
     private static bool FeatureTruePrefix(out bool value, ref bool __result)
-    { value = true; return false; }
+    { value = true; __result = true; return false; }
     private static void OnMarrowReadyPostfix(OpenControllerRig __instance)
     {
         try

@@ -19,6 +19,7 @@ namespace TrueDesktopMod.Tests
             Assert.Contains("left controller: connected True, initialized True, tracking True, [TrackedDevice, Controller, Left]", state);
             Assert.Contains("right controller: connected True, initialized True, tracking True, [TrackedDevice, Controller, Right]", state);
             Assert.True(((XRDevice)Host.Xr.LeftController).IsTracked);
+            Assert.True(new InputDevice().TryGetFeatureValue(new InputFeatureUsage<bool>("IsTracked"), out bool tracked) && tracked);
         }
 
         [Fact]
