@@ -223,7 +223,7 @@ public partial class Core : MelonMod
     {
         // Attempts are spaced at least 0.35 s apart, and no new vault starts inside the 0.5 s
         // window of the current one.
-        if (cam == null || Time.time < nextVaultTry || Time.time - vaultStart < 0.5f) return false;
+        if (cam == null || Time.time < nextVaultTry || Time.time - vaultStart < VaultTime) return false;
         nextVaultTry = Time.time + 0.35f;
         Vector3 fwd = Vector3.ProjectOnPlane(cam.transform.forward, Vector3.up);
         // When looking almost straight up or down, the flattened forward vector is too short to
@@ -269,7 +269,7 @@ public partial class Core : MelonMod
     private void VaultStep()
     {
         // t runs from 0 to 1 over the 0.5 s after vaultStart.
-        float t = (Time.time - vaultStart) / 0.5f;
+        float t = (Time.time - vaultStart) / VaultTime;
         if (t < 0f || t >= 1f) return; // outside the window the normal locomotion rule runs
         // For the first 0.3 s the push is mostly upward; for the last 0.2 s it is 3.2 m/s forward
         // with only a small lift.
@@ -305,7 +305,7 @@ public partial class Core : MelonMod
         Transform ct = cam.transform;
         // Lerp clamps extend to the range 0–1, so reach runs up to 3 m; the 1.2 m floor takes over
         // for extend below about 0.2. Example: extend 0.5 gives 1.875 m.
-        float reach = Mathf.Max(1.2f, Mathf.Lerp(0.75f, 3f, extend));
+        float reach = Mathf.Max(1.2f, Mathf.Lerp(0.75f, MaxReach, extend));
         if (!Probe(EyePos(), ct.forward, reach, false, true, out RaycastHit hit)) return false;
         // The target is pulled 7 cm back toward the eye from the hit point.
         point = hit.point - ct.forward * 0.07f;

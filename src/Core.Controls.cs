@@ -458,7 +458,7 @@ namespace TrueDesktopMod
             // Both values follow extend: at 0 the hand starts 0.24 m sideways and reaches 0.75 m,
             // at 1 it is 0.42 m and 3.0 m, at 0.5 it is 0.33 m and 1.875 m.
             float lateral = Mathf.Lerp(0.24f, 0.42f, extend);
-            float maxReach = Mathf.Lerp(0.75f, 3.0f, extend);
+            float maxReach = Mathf.Lerp(0.75f, MaxReach, extend);
             Vector3 eye = EyePos();
             Vector3 start = eye + camT.right * side * lateral;
             Vector3 reachPoint = start + camT.forward * maxReach;

@@ -168,7 +168,7 @@ namespace TrueDesktopMod
                     // otherwise Long; for example, 0.7 shows Medium.
                     GUI.Label(new Rect(x, y, lw, 28f * s), "Arm reach: " + (extend < 0.5f ? "-  Short" : (extend < 0.9f ? "–  Medium" : "—  Long")), normal);
                     y += 30f * s;
-                    extend = MenuSlider(new Rect(x, y, lw, 24f * s), extend, 1f / 3f, 1f);
+                    extend = MenuSlider(new Rect(x, y, lw, 24f * s), extend, ScrollStep, 1f);
                     y += (30f + 15f) * s;
                     GUI.Label(new Rect(x, y, lw, 28f * s), "Walk speed: " + walkSpeed.ToString("0"), normal);
                     y += 30f * s;
