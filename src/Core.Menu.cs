@@ -235,10 +235,9 @@ namespace TrueDesktopMod
                         object nm = R.Get(receiver, "name");
                         if (nm != null) label = nm.ToString();
                         GUI.Label(new Rect(x, y, lw * 0.68f, 28f * s), (slotCount + 1).ToString() + ". " + label, normal);
-                        int ix = slotCount;
                         // Hotbar receives the zero-based slot index, while the label shows it
                         // one-based.
-                        if (GUI.Button(new Rect(x + lw * 0.72f, y, lw * 0.28f, 30f * s), "EQUIP", button)) Hotbar(ix);
+                        if (GUI.Button(new Rect(x + lw * 0.72f, y, lw * 0.28f, 30f * s), "EQUIP", button)) Hotbar(slotCount);
                         y += 34f * s;
                         slotCount++;
                     }

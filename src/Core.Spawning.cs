@@ -176,7 +176,7 @@ namespace TrueDesktopMod
                 LoggerInstance.Msg(menuMessage + " [" + barcode + "]");
                 return true;
             }
-            catch (Exception e) { Exception b = e.GetBaseException(); menuMessage = "Spawn failed for " + displayName + ": " + b.Message; LoggerInstance.Error(menuMessage + "\n" + e); return false; }
+            catch (Exception e) { menuMessage = "Spawn failed for " + displayName + ": " + e.GetBaseException().Message; LoggerInstance.Error(menuMessage + "\n" + e); return false; }
         }
 
         /// <summary>

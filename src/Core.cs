@@ -225,7 +225,7 @@ public partial class Core : MelonMod
             foreach (string ammo_name in new string[] { "AmmoCount", "ammoCount", "rounds", "Rounds" })
             {
                 object ammo = R.Get(ms, ammo_name);
-                if (ammo is int) return ((int)ammo).ToString();
+                if (ammo is int) return ammo.ToString();
             }
         }
         // Second route: the magazine seated in the gun's ammo socket, reached through its plug.
@@ -235,7 +235,7 @@ public partial class Core : MelonMod
         foreach (string ammo_name in new string[] { "AmmoCount", "ammoCount", "rounds", "Rounds" })
         {
             object ammo = R.Get(st, ammo_name);
-            if (ammo is int) return ((int)ammo).ToString();
+            if (ammo is int) return ammo.ToString();
         }
         return "--";
     }
@@ -378,7 +378,7 @@ public partial class Core : MelonMod
             // Several controller rigs can finish building, and only the one under the same root as
             // the main camera boots the fake controllers.
             if (main == null || __instance.transform.root != main.transform.root) return;
-            TrueDesktopMod.Core.Instance.BootControllers(main);
+            Instance.BootControllers(main);
         }
         catch (Exception ex) { MelonLogger.Warning("Bypass: controller boot failed: " + ex.Message); }
     }
@@ -387,7 +387,7 @@ public partial class Core : MelonMod
         string prefix, string postfix = null)
     {
         // A missing target only logs a warning, so the other patches still go in.
-        if (target == null) { base.LoggerInstance.Warning("Bypass: could not find " + label); return; }
+        if (target == null) { LoggerInstance.Warning("Bypass: could not find " + label); return; }
         try
         {
             HarmonyLib.HarmonyMethod pre = null, post = null;
@@ -397,9 +397,9 @@ public partial class Core : MelonMod
             if (prefix != null) pre = new HarmonyLib.HarmonyMethod(typeof(Core).GetMethod(prefix, fl));
             if (postfix != null) post = new HarmonyLib.HarmonyMethod(typeof(Core).GetMethod(postfix, fl));
             h.Patch(target, pre, post);
-            base.LoggerInstance.Msg("Bypass: patched " + label);
+            LoggerInstance.Msg("Bypass: patched " + label);
         }
-        catch (Exception ex) { base.LoggerInstance.Warning("Bypass: patch failed for " + label + ": " + ex.Message); }
+        catch (Exception ex) { LoggerInstance.Warning("Bypass: patch failed for " + label + ": " + ex.Message); }
     }
 
     private Type FindType(Func<Type, bool> match)
@@ -446,8 +446,7 @@ public partial class Core : MelonMod
             BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
         Patch(h, loaderB0, "XRApi.InitializeXRLoader check", "ReturnTruePrefix");
         // Boot the controllers once the rig is built, only for the rig owning the scene camera.
-        var oc = typeof(OpenControllerRig);
-        MethodBase onReady = oc.GetMethod("OnMarrowReady",
+        MethodBase onReady = typeof(OpenControllerRig).GetMethod("OnMarrowReady",
             BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
         Patch(h, onReady, "OpenControllerRig.OnMarrowReady", null, "OnMarrowReadyPostfix");
     }
@@ -474,14 +473,14 @@ public partial class Core : MelonMod
         var prof = UnityEngine.XR.InputDeviceCharacteristics.TrackedDevice | UnityEngine.XR.InputDeviceCharacteristics.Controller;
         lm._Characteristics_k__BackingField = prof | UnityEngine.XR.InputDeviceCharacteristics.Left;
         rm._Characteristics_k__BackingField = prof | UnityEngine.XR.InputDeviceCharacteristics.Right;
-        ((XRController)leftMap).Type = default(XRControllerType);
-        ((XRController)rightMap).Type = default(XRControllerType);
+        leftMap.Type = default(XRControllerType);
+        rightMap.Type = default(XRControllerType);
         lm._IsConnected_k__BackingField = true;
         rm._IsConnected_k__BackingField = true;
-        ((ControllerActionMap)leftMap)._position = Vector3.zero;
-        ((ControllerActionMap)rightMap)._position = Vector3.zero;
-        ((ControllerActionMap)leftMap)._rotation = Quaternion.identity;
-        ((ControllerActionMap)rightMap)._rotation = Quaternion.identity;
+        leftMap._position = Vector3.zero;
+        rightMap._position = Vector3.zero;
+        leftMap._rotation = Quaternion.identity;
+        rightMap._rotation = Quaternion.identity;
         // Refresh runs last, after every field has been set, so the device state is read back with
         // the faked values in place.
         lm.Refresh(); rm.Refresh();
