@@ -150,10 +150,10 @@ public partial class Core : MelonMod
         // the first axis is always taken before a better one replaces it.
         Vector3[] dirs = { Vector3.forward, Vector3.back, Vector3.up, Vector3.down, Vector3.right, Vector3.left };
         float bestDot = -2f;
-        foreach (var d0 in dirs)
+        foreach (var axis in dirs)
         {
-            float dot = Vector3.Dot(t.TransformDirection(d0), toEye);
-            if (dot > bestDot) { bestDot = dot; wheelAxisLocal = d0; }
+            float dot = Vector3.Dot(t.TransformDirection(axis), toEye);
+            if (dot > bestDot) { bestDot = dot; wheelAxisLocal = axis; }
         }
     }
 

@@ -78,13 +78,13 @@ namespace TrueDesktopMod
                 if (spawnOpen) return;
 
                 // firing mode: a held gun (or else a held melee item) locks to its hand
-                bool gunLevitated = gunFireMode && heldGun != null;
+                bool gunLocked = gunFireMode && heldGun != null;
                 // The melee lock applies only when no gun is locked; meleeHandCache below zero
                 // means no melee hand, and checking that first keeps the heldCache index in range.
-                bool meleeLevitated = gunFireMode && !gunLevitated
+                bool meleeLocked = gunFireMode && !gunLocked
                     && meleeHandCache >= 0 && heldCache[meleeHandCache] != null;
-                gunLockActive = gunLevitated;
-                meleeLockActive = meleeLevitated;
+                gunLockActive = gunLocked;
+                meleeLockActive = meleeLocked;
 
                 // ADS blend tracks right mouse while aiming with a locked gun
                 float adsTarget = gunLockActive && Input.GetMouseButton(1) ? 1f : 0f;
@@ -93,21 +93,21 @@ namespace TrueDesktopMod
                 adsBlend = Mathf.MoveTowards(adsBlend, adsTarget, Time.deltaTime / 0.12f);
 
                 // locked item: its hand keeps gripping until G drops it; middle mouse grips the other hand
-                bool anyProp = gunLevitated || meleeLevitated;
-                if (anyProp)
+                bool anyLocked = gunLocked || meleeLocked;
+                if (anyLocked)
                 {
-                    // prop is the hand holding the locked item (0 left, 1 right); the other hand
-                    // is 1 - prop.
-                    int prop = gunLevitated ? gunHandCache : meleeHandCache;
+                    // lockedHand is the hand holding the locked item (0 left, 1 right); the other
+                    // hand is 1 - lockedHand.
+                    int lockedHand = gunLocked ? gunHandCache : meleeHandCache;
                     // G opens a 0.5 s window in which the locked hand's grip reads false, so the
                     // item is released.
                     if (Input.GetKeyDown(KeyCode.G)) gunDropUntil = Time.time + 0.5f;
-                    grip[prop] = Time.time >= gunDropUntil;
+                    grip[lockedHand] = Time.time >= gunDropUntil;
                     // A new swing starts only once the last one has run its full SwingTime and no
                     // drop window is active.
-                    grip[1 - prop] = Input.GetMouseButton(2);
+                    grip[1 - lockedHand] = Input.GetMouseButton(2);
                     // melee firing mode: left click swings the held melee item
-                    if (meleeLevitated && Input.GetMouseButtonDown(0) && Time.time >= gunDropUntil
+                    if (meleeLocked && Input.GetMouseButtonDown(0) && Time.time >= gunDropUntil
                         && Time.time - swingStart > SwingTime)
                         swingStart = Time.time;
                 }
@@ -127,7 +127,7 @@ namespace TrueDesktopMod
                     if (dropFrames[h] > 0) { grip[h] = false; dropFrames[h]--; }
                 // On a vehicle wheel both grips are forced on, even over the forced releases,
                 // unless a gun is locked.
-                if (VehWheelActive() && !gunLevitated) { grip[0] = true; grip[1] = true; }
+                if (VehWheelActive() && !gunLocked) { grip[0] = true; grip[1] = true; }
 
                 // KeyCode.Alpha1 + i maps keys 1 to 4 onto body slots 0 to 3.
                 for (int i = 0; i < 4; i++)
@@ -155,7 +155,7 @@ namespace TrueDesktopMod
                     pokeActive = TryPokeTarget(out pokeWorld);
                 if (pokeActive) armsAtSide = false;   // extend the right arm toward the poke target
 
-                HandleThrow(gunLevitated);
+                HandleThrow(gunLocked);
 
                 // carried items: the carry angle resets when both hands are empty or on Backspace
                 bool armsOpen = heldCache[0] != null || heldCache[1] != null;
@@ -164,7 +164,7 @@ namespace TrueDesktopMod
 
                 // Each frame the mouse delta goes to only one of vehicle look, carried-item
                 // turning or head look.
-                float lookDelta = Input.GetAxisRaw("Mouse X") * lookSpeed;
+                float yawDelta = Input.GetAxisRaw("Mouse X") * lookSpeed;
                 float pitchDelta = Input.GetAxisRaw("Mouse Y") * lookSpeed;
                 if (Input.GetKeyDown(KeyCode.R)) ReloadNow();
 
@@ -172,11 +172,11 @@ namespace TrueDesktopMod
                 // vehInit is cleared on every frame spent out of vehicle steering, so each new
                 // steering spell begins with it false.
                 if (!steerInVeh) vehInit = false;
-                if (steerInVeh) VehicleLook(lookDelta, pitchDelta);
+                if (steerInVeh) VehicleLook(yawDelta, pitchDelta);
                 else if (armsOpen && Input.GetKey(KeyCode.T))
                 {
                     // while T is held, the mouse turns the carried item instead of the head
-                    propYaw += lookDelta;
+                    propYaw += yawDelta;
                     // The vertical delta is subtracted here but added to head pitch, so the same
                     // mouse motion tilts the item and the head in opposite directions.
                     propPitch -= pitchDelta;
@@ -185,7 +185,7 @@ namespace TrueDesktopMod
                 {
                     // mouse-look slows with the FOV zoom
                     float lookScale = fov > 0.01f ? Mathf.Clamp(curFov / fov, 0.2f, 1f) : 1f;
-                    yaw += lookDelta * lookScale;
+                    yaw += yawDelta * lookScale;
                     // Pitch is held to ±87 degrees so the view stays short of straight up or down.
                     pitch = Mathf.Clamp(pitch + pitchDelta * lookScale, -87f, 87f);
                 }

@@ -501,10 +501,10 @@ namespace TrueDesktopMod
                 if (heldRoot1 != null && root == heldRoot1) continue;
                 if (staticOnly)
                 {
-                    var rb0 = col.attachedRigidbody;
+                    var rb = col.attachedRigidbody;
                     // In static mode, colliders with no rigidbody or a kinematic one are kept and
                     // free dynamic bodies are skipped.
-                    if (rb0 != null && !rb0.isKinematic) continue;
+                    if (rb != null && !rb.isKinematic) continue;
                 }
                 // Keeps the nearest hit that passed every filter.
                 if (rayBuf[i].distance < bestD) { bestD = rayBuf[i].distance; best = rayBuf[i]; found = true; }

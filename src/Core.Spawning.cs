@@ -90,18 +90,18 @@ namespace TrueDesktopMod
             // For each name the field is tried before the property, and a field whose write throws
             // still lets the property of the same name be tried; break stops at the first write
             // that succeeds.
-            foreach (string n2 in new[] { "value", "_value", "Value" })
+            foreach (string valueName in new[] { "value", "_value", "Value" })
             {
-                FieldInfo f = nullableType.GetField(n2, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+                FieldInfo f = nullableType.GetField(valueName, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
                 if (f != null) { try { f.SetValue(n, value); break; } catch { } }
-                PropertyInfo p = nullableType.GetProperty(n2, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+                PropertyInfo p = nullableType.GetProperty(valueName, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
                 if (p != null && p.CanWrite) { try { p.SetValue(n, value, null); break; } catch { } }
             }
-            foreach (string n3 in new[] { "hasValue", "has_value", "_hasValue", "HasValue" })
+            foreach (string flagName in new[] { "hasValue", "has_value", "_hasValue", "HasValue" })
             {
-                FieldInfo f = nullableType.GetField(n3, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+                FieldInfo f = nullableType.GetField(flagName, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
                 if (f != null) { try { f.SetValue(n, true); break; } catch { } }
-                PropertyInfo p = nullableType.GetProperty(n3, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+                PropertyInfo p = nullableType.GetProperty(flagName, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
                 if (p != null && p.CanWrite) { try { p.SetValue(n, true, null); break; } catch { } }
             }
             return n;

@@ -110,7 +110,7 @@ public partial class Core : MelonMod
     /// While true, SetupDisplay turns off vsync and removes the frame-rate cap.
     /// </summary>
     private const bool UnlockFps = true;
-    private string sceneName_;
+    private string loadedSceneName;
     private float sceneStart;
 
     /// <summary>
@@ -219,12 +219,12 @@ public partial class Core : MelonMod
         Dump("Gun", gun);
         // Both spellings of the field and several ammo names are tried, and the first int value
         // found is returned.
-        foreach (string mag_name in new string[] { "magazineState", "MagazineState" })
+        foreach (string magName in new string[] { "magazineState", "MagazineState" })
         {
-            object ms = R.Get(gun, mag_name);
-            foreach (string ammo_name in new string[] { "AmmoCount", "ammoCount", "rounds", "Rounds" })
+            object ms = R.Get(gun, magName);
+            foreach (string ammoName in new string[] { "AmmoCount", "ammoCount", "rounds", "Rounds" })
             {
-                object ammo = R.Get(ms, ammo_name);
+                object ammo = R.Get(ms, ammoName);
                 if (ammo is int) return ammo.ToString();
             }
         }
@@ -232,9 +232,9 @@ public partial class Core : MelonMod
         object plug = R.Get(R.Get(gun, "ammoSocket"), "_magazinePlug");
         object mag = R.Get(plug, "magazine");
         object st = R.Get(mag, "magazineState");
-        foreach (string ammo_name in new string[] { "AmmoCount", "ammoCount", "rounds", "Rounds" })
+        foreach (string ammoName in new string[] { "AmmoCount", "ammoCount", "rounds", "Rounds" })
         {
-            object ammo = R.Get(st, ammo_name);
+            object ammo = R.Get(st, ammoName);
             if (ammo is int) return ammo.ToString();
         }
         return "--";
@@ -541,7 +541,7 @@ public partial class Core : MelonMod
         dropFrames[0] = dropFrames[1] = 0;
         spawnHistory.Clear();
         dumpedScene = false;
-        sceneName_ = sceneName;
+        loadedSceneName = sceneName;
         sceneStart = Time.realtimeSinceStartup;
         // Gameplay starts in mouse-look, and OnLateUpdate frees the cursor again if a menu is
         // open.
@@ -639,7 +639,7 @@ public partial class Core : MelonMod
         // scene change.
         if (Time.realtimeSinceStartup - sceneStart < HudDelay) return false;
         // No HUD on menus or until the rig is fully built.
-        string n = (sceneName_ ?? "").ToLowerInvariant();
+        string n = (loadedSceneName ?? "").ToLowerInvariant();
         // Scene names containing any of these words count as non-gameplay scenes.
         if (n.Contains("menu") || n.Contains("load") || n.Contains("boot") || n.Contains("splash")) return false;
         // Reading the rig can throw while it is being built, and that case counts as not ready.
