@@ -344,9 +344,9 @@ namespace TrueDesktopMod
                 else if(tn=="IntElement"||tn=="FloatElement"||tn=="EnumElement"){object v=BoneValue(el);float hw=(br.width-8*scale)*.5f;if(GUI.Button(new Rect(br.x,br.y,hw,br.height),"◀  "+label+": "+v,button))TryInvokeBoneElement(el,"OnDecrement","Decrement");if(GUI.Button(new Rect(br.x+hw+8*scale,br.y,hw,br.height),label+": "+v+"  ▶",button))TryInvokeBoneElement(el,"OnIncrement","Increment");}
                 else {if(GUI.Button(br,label,button))TryInvokeBoneElement(el,"OnSelect","Do","Invoke");}
             }
-            // The footer sits CallbackMaxMass scaled units above bottomY. PREV and NEXT move by a
+            // The footer sits 30 scaled units above bottomY. PREV and NEXT move by a
             // whole page of rows, clamped between 0 and Count minus rows.
-            float footerY=bottomY-CallbackMaxMass*scale; if(GUI.Button(new Rect(x,footerY,100*scale,26*scale),"▲ PREV",button))boneMenuOffset=Mathf.Max(0,boneMenuOffset-rows); GUI.Label(new Rect(x+110*scale,footerY,w-220*scale,26*scale),list.Count+" entries",normal); if(GUI.Button(new Rect(x+w-100*scale,footerY,100*scale,26*scale),"NEXT ▼",button))boneMenuOffset=Mathf.Min(Mathf.Max(0,list.Count-rows),boneMenuOffset+rows);
+            float footerY=bottomY-30*scale; if(GUI.Button(new Rect(x,footerY,100*scale,26*scale),"▲ PREV",button))boneMenuOffset=Mathf.Max(0,boneMenuOffset-rows); GUI.Label(new Rect(x+110*scale,footerY,w-220*scale,26*scale),list.Count+" entries",normal); if(GUI.Button(new Rect(x+w-100*scale,footerY,100*scale,26*scale),"NEXT ▼",button))boneMenuOffset=Mathf.Min(Mathf.Max(0,list.Count-rows),boneMenuOffset+rows);
         }
     }
 }
