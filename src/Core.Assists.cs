@@ -650,17 +650,17 @@ public partial class Core : MelonMod
             interactableHostType = FindType(t => t.Name == "InteractableHost" && (t.FullName ?? "").StartsWith("Il2Cpp"));
         }
         if (interactableHostType == null)
-            return rb.mass <= CallbackMaxMass;
+            return rb.mass <= PullMaxMass;
         try
         {
             // Il2CppType.From turns the managed type into the runtime type that
             // GetComponentInParent expects.
             return rb.GetComponentInParent(Il2CppType.From(interactableHostType)) != null;
         }
-        catch { return rb.mass <= CallbackMaxMass; }
+        catch { return rb.mass <= PullMaxMass; }
     }
 
-    private void CallbackStep(int i)
+    private void PullStep(int i)
     {
         // Pulling happens only while this hand grips nothing, and after its regrip cooldown has
         // passed.
@@ -674,10 +674,10 @@ public partial class Core : MelonMod
         catch { }
         Transform rootL = heldCache[0] != null ? heldCache[0].transform.root : null;
         Transform rootR = heldCache[1] != null ? heldCache[1].transform.root : null;
-        // The sweep runs from the eye along the view for CallbackRange; the hits go into the
+        // The sweep runs from the eye along the view for PullRange; the hits go into the
         // shared rayBuf, and the count is capped by its length.
-        int count = Physics.SphereCastNonAlloc(EyePos(), CallbackRadius, head.forward,
-            rayBuf, CallbackRange, Physics.AllLayers, QueryTriggerInteraction.Ignore);
+        int count = Physics.SphereCastNonAlloc(EyePos(), PullRadius, head.forward,
+            rayBuf, PullRange, Physics.AllLayers, QueryTriggerInteraction.Ignore);
         Rigidbody rb = null;
         float best = float.MaxValue;
         for (int k = 0; k < count; k++)
@@ -686,7 +686,7 @@ public partial class Core : MelonMod
             if (c == null) continue;
             var r = c.attachedRigidbody;
             // Missing, kinematic and over-mass bodies are never pulled.
-            if (r == null || r.isKinematic || r.mass > CallbackMaxMass) continue;
+            if (r == null || r.isKinematic || r.mass > PullMaxMass) continue;
             Transform root = r.transform.root;
             if (root == head.root || (playerRoot != null && root == playerRoot)) continue;
             if ((rootL != null && root == rootL) || (rootR != null && root == rootR)) continue; // already held

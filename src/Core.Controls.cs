@@ -118,9 +118,9 @@ namespace TrueDesktopMod
                     grip[0] = Input.GetMouseButton(0);
                     grip[1] = Input.GetMouseButton(1);
                 }
-                // CallbackStep runs after the raw grip choice and before the forced releases
+                // PullStep runs after the raw grip choice and before the forced releases
                 // below, so those releases can still override it.
-                for (int h = 0; h < 2; h++) CallbackStep(h);
+                for (int h = 0; h < 2; h++) PullStep(h);
                 for (int h = 0; h < 2; h++)
                     if (regripFrames[h] > 0) { grip[h] = false; regripFrames[h]--; }
                 for (int h = 0; h < 2; h++)
@@ -495,7 +495,7 @@ namespace TrueDesktopMod
                     nearest = h.distance;
             }
             if (nearest < float.MaxValue)
-                reachPoint = start + camT.forward * Mathf.Max(CallbackRadius, nearest - 0.12f);
+                reachPoint = start + camT.forward * Mathf.Max(0.3f, nearest - 0.12f);
 
             // back into eye-relative local space
             Vector3 local = Quaternion.Inverse(camT.rotation) * (reachPoint - eye);

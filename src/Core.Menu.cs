@@ -191,7 +191,7 @@ namespace TrueDesktopMod
                     FlashlightIntensity = TuneRow(x, y, lw, s, normal, "Flashlight brightness: ", FlashlightIntensity, 0.5f, 12f, "0.0"); y += 42f * s;
                     FlashlightRange = TuneRow(x, y, lw, s, normal, "Flashlight range: ", FlashlightRange, 10f, 150f, "0"); y += 42f * s;
                     ZoomFov = TuneRow(x, y, lw, s, normal, "Zoom FOV (right-click): ", ZoomFov, 20f, 75f, "0"); y += 42f * s;
-                    CallbackRange = TuneRow(x, y, lw, s, normal, "Pull range: ", CallbackRange, 2f, 25f, "0.0"); y += 42f * s;
+                    PullRange = TuneRow(x, y, lw, s, normal, "Pull range: ", PullRange, 2f, 25f, "0.0"); y += 42f * s;
                     SwingBoostSpeed = TuneRow(x, y, lw, s, normal, "Melee swing power: ", SwingBoostSpeed, 0f, 60f, "0"); y += 42f * s;
                     ThrowPower = TuneRow(x, y, lw, s, normal, "Throw power (X): ", ThrowPower, 5f, 40f, "0"); y += 42f * s;
                     // A click steps hudMode through the names and wraps with modulo; with three

@@ -35,7 +35,7 @@ namespace TrueDesktopMod
         // Tuning values, bound to the config in InitConfig.
         float lookSpeed = 6f, fov = 90f, walkSpeed = StickSpeed, sprintSpeed = 25f;
         float NoclipSpeed = 6f, NoclipFastSpeed = 18f, FlashlightIntensity = 3.5f, FlashlightRange = 45f;
-        float ZoomFov = 50f, CallbackRange = 8f, SwingBoostSpeed = 20f, ThrowPower = StickSpeed;
+        float ZoomFov = 50f, PullRange = 8f, SwingBoostSpeed = 20f, ThrowPower = StickSpeed;
         bool vehicleAssist = true, climbAssist = true, pokeAssist = true, throwAssist = true;
         int hudMode = 1;
         float themeR = 1f, themeG = 0.16f, themeB = 0.16f, themeFontScale = 1f, themeOpacity = 0.96f;
@@ -209,7 +209,7 @@ namespace TrueDesktopMod
                 Bind("FlashlightBrightness", 3.5f, () => FlashlightIntensity, v => FlashlightIntensity = v);
                 Bind("FlashlightRange", 45f, () => FlashlightRange, v => FlashlightRange = v);
                 Bind("ZoomFov", 50f, () => ZoomFov, v => ZoomFov = v);
-                Bind("PullRange", 8f, () => CallbackRange, v => CallbackRange = v);
+                Bind("PullRange", 8f, () => PullRange, v => PullRange = v);
                 Bind("MeleeSwingPower", 20f, () => SwingBoostSpeed, v => SwingBoostSpeed = v);
                 Bind("VehicleAssist", true, () => vehicleAssist, v => vehicleAssist = v);
                 Bind("ClimbAssist", true, () => climbAssist, v => climbAssist = v);
@@ -269,7 +269,7 @@ namespace TrueDesktopMod
             FlashlightIntensity = Mathf.Clamp(FlashlightIntensity, 0.5f, 12f);
             FlashlightRange = Mathf.Clamp(FlashlightRange, 10f, 150f);
             ZoomFov = Mathf.Clamp(ZoomFov, 20f, 75f);
-            CallbackRange = Mathf.Clamp(CallbackRange, 2f, 25f);
+            PullRange = Mathf.Clamp(PullRange, 2f, 25f);
             SwingBoostSpeed = Mathf.Clamp(SwingBoostSpeed, 0f, 60f);
             ThrowPower = Mathf.Clamp(ThrowPower, 5f, 40f);
             // Index settings are clamped to their name arrays; for example, with three HUD names a
@@ -294,7 +294,7 @@ namespace TrueDesktopMod
             // touched, and nothing is written to disk until SaveConfig runs.
             lookSpeed = 6f; fov = 90f; walkSpeed = StickSpeed; sprintSpeed = 25f; gunFireMode = true;
             NoclipSpeed = 6f; NoclipFastSpeed = 18f; FlashlightIntensity = 3.5f; FlashlightRange = 45f;
-            ZoomFov = 50f; CallbackRange = 8f; SwingBoostSpeed = 20f;
+            ZoomFov = 50f; PullRange = 8f; SwingBoostSpeed = 20f;
             vehicleAssist = true; climbAssist = true; pokeAssist = true; throwAssist = true;
             ThrowPower = StickSpeed;
             hudMode = 1;

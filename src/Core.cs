@@ -56,7 +56,7 @@ public partial class Core : MelonMod
     private const float SwingTime = 0.18f, StickSpeed = 16f;
 
     private float adsBlend = 0f;
-    private const float CallbackRadius = 0.3f, CallbackMaxMass = 30f;
+    private const float PullRadius = 0.3f, PullMaxMass = 30f;
     private Type interactableHostType = null;
     private bool interactableHostLooked = false;
     private float gunDropUntil = 0f;
